@@ -14,6 +14,9 @@ using Allabex.WCF.UpdateService.Common;
 using Microsoft.Web.Administration;
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json;
+using MoreLinq;
+using Upd;
+using ApplicationInfo = Upd.ApplicationInfo;
 
 using System.Threading;
 
@@ -22,6 +25,7 @@ namespace ServerManager
 	public class AppSite
 	{
 		public Dictionary<string, List<add>> FileParams;
+		public List<add> Params;
 		public string Errors;
 		public Shedules TempShedule ;
 		public string ClusterInfo;

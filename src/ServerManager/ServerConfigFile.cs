@@ -1,4 +1,3 @@
-using Allabex.WCF.Common.Client.Versioning.NuGet;
 using System;
 using System.Collections.Generic;
 using System.Linq;

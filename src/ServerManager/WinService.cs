@@ -2,8 +2,9 @@ using System;
 using System.Management;
 using System.IO;
 using System.Configuration;
-using Keysystems.WCF.Common;
-using Keysystems.WCF.UpdateService.Client;
+using Allabex.WCF.Common;
+using Allabex.WCF.UpdateService.Client;
+using Upd;
 using System.Threading;
 using System.Diagnostics;
 
@@ -175,7 +176,7 @@ namespace ServerManager
 			}
 		}
 
-		private static string NormalizePath(string wetPath)
+		internal static string NormalizePath(string wetPath)
 		{
 			if (wetPath.IndexOf('"') > -1) {
 				// Takes the text between the first pair of quotes, e.g. "\"C:\\a b\\s.exe\" -k"

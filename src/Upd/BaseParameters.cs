@@ -7,6 +7,7 @@ namespace Upd
     using System.Web;
     using System.Xml.Serialization;
     using Microsoft.Web.Administration;
+    using ServerManager;
 
     using Application = Microsoft.Web.Administration.Application;
 
@@ -187,7 +188,7 @@ namespace Upd
         public appSettings Apps;
 
         [XmlElement(ElementName = "SystemSettings")]
-        public sysSettings_1 Syss;
+        public sysSettingsSection Syss;
 
         [XmlElement(ElementName = "HandlerServices")]
         public HandlerServices HandlerServices;
@@ -428,6 +429,14 @@ namespace Upd
         }
 
         /// <summary>
+        /// The configured application whose update code is appName, or null.
+        /// </summary>
+        public static ApplicationInfo GetAppSettingsInfo(string appName, string server)
+        {
+            return GetAppSettingsInfo().ApplicationsInfo.FirstOrDefault(a => Utils.IsStringsEqual(a.update, appName));
+        }
+
+        /// <summary>
         /// Returns null for the site root ("/") and for folders matching no configured application.
         /// </summary>
         public static ApplicationInfo GetAppSettingsInfo(Application application, string pathIIS)
@@ -541,6 +550,11 @@ namespace Upd
 
         [XmlElement(ElementName = "update")]
         public string update;
+
+        [XmlAttribute] public string Temp;
+        [XmlAttribute] public string AppType;
+        [XmlAttribute] public string Logs;
+        [XmlAttribute] public string Config;
     }
 
     [Serializable]
@@ -586,7 +600,7 @@ namespace Upd
         public string type;
 
         [XmlAttribute]
-        string site;
+        public string site;
 
         [XmlElement(ElementName = "app_id")]
         public string[] appIDs;

@@ -5,6 +5,7 @@ namespace Upd
   using System.Linq;
   using System.Text;
   using System.Xml.Serialization;
+  using ServerManager;
 
   [AttributeUsage(AttributeTargets.Class)]
   public class ConfigSectionDescriptionAttribute : Attribute

@@ -9,6 +9,7 @@ using Allabex.WCF.UpdateService.Client;
 using Allabex.WCF.UpdateService.Common;
 using Microsoft.Web.Administration;
 using Allabex.WCF.UpdateService.Common.DTO;
+using ServerManager;
 
 namespace Upd
 {
@@ -23,7 +24,11 @@ namespace Upd
         public string Site { get; set; }
         public string Type { get; set; }
         public List<AppSite> AppSites { get; set; }
-        public List<WinService> WinServices { get; set; }
+        public List<ServerManager.WinService> WinServices { get; set; }
+
+        public Category()
+        {
+        }
 
         /// <summary>
         /// Update-site settings come from the application info. The creation path and the IIS site
@@ -36,7 +41,7 @@ namespace Upd
             Type = categoryInfo.type;
             UrlUpd = appInfo.urlupd;
             AppSites = new List<AppSite>();
-            WinServices = new List<WinService>();
+            WinServices = new List<ServerManager.WinService>();
             // The category's path comes first, then the application's path, then a fixed default.
             PathToCreate = !Utils.IsStringEmpty(categoryInfo.pathToCreate) ? categoryInfo.pathToCreate : !Utils.IsStringEmpty(appInfo.pathToCreate) ? appInfo.pathToCreate : @"c:\\inetpub\wwwroot";
             Site = !Utils.IsStringEmpty(categoryInfo.Site) ? categoryInfo.Site : "Default Web Site";
@@ -107,7 +112,7 @@ namespace Upd
                 {
                     // An empty category path means the local IIS. Otherwise the server named by
                     // the path is opened. A fresh manager is created for every path.
-                    var serverManager = Utils.IsStringEmpty(categoryV.path) ? new ServerManager() : ServerManager.OpenRemote(categoryV.path);
+                    var serverManager = Utils.IsStringEmpty(categoryV.path) ? new Microsoft.Web.Administration.ServerManager() : Microsoft.Web.Administration.ServerManager.OpenRemote(categoryV.path);
                     var site = serverManager.Sites[categoryV.Site];
                     var apps = site.Applications;
                     var Application = apps.FirstOrDefault(p => Utils.IsStringsEqual(path, p.Path));

@@ -111,4 +111,24 @@ namespace Newtonsoft.Json.Converters
         public override bool CanConvert(Type valueType)
         { return valueType == typeof(DataTable); }
     }
+    /// <summary>
+    /// Writes a DataSet as an array of its tables, each as DataTableXConverter writes it.
+    /// </summary>
+    public class DataSetXConverter : JsonConverter
+    {
+        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+        {
+            DataTableXConverter dt = new DataTableXConverter();
+            writer.WriteStartArray();
+            foreach (DataTable table in ((DataSet)value).Tables)
+            {
+                dt.WriteJson(writer, table, serializer);
+            }
+            writer.WriteEndArray();
+        }
+        public override object ReadJson(JsonReader reader, Type objectType, Object existingValue, JsonSerializer serializer)
+        { throw new NotSupportedException(); }
+        public override bool CanConvert(Type valueType)
+        { return valueType == typeof(DataSet); }
+    }
 }

@@ -24,7 +24,7 @@ stop() {
 if [ "${1:-}" = stop ]; then stop; exit 0; fi
 
 [ -f "$here/src/bin/ServerManager.dll" ] || dotnet build "$here/src/ServerManager.csproj" -v q
-if [ "$root" != "$here/src" ] && [ ! -d "$root/bin" ]; then cp -r "$here/src/bin" "$root/bin"; fi
+if [ "$root" != "$here/src" ]; then rm -rf "$root/bin"; cp -r "$here/src/bin" "$root/bin"; fi
 mkdir -p "$run" "$SERVERMANAGER_STATE" "$root/TEMP"
 if [ ! -f "$SERVERMANAGER_STATE/applicationHost.config" ]; then
   sed "s#@ROOT@#$root#g" "$here/sample/applicationHost.config" > "$SERVERMANAGER_STATE/applicationHost.config"

@@ -23,14 +23,31 @@ namespace Microsoft.Web.Administration
 	public sealed class ServerManager : IDisposable
 	{
 		readonly string file;
-		readonly XDocument doc;
+		XDocument doc;
+		string loaded;
+		bool changed;
 
 		public ServerManager() : this(null) { }
 
 		ServerManager(string server)
 		{
 			file = StandInState.File(server, "applicationHost.config");
-			doc = File.Exists(file) ? XDocument.Load(file) : new XDocument(new XElement("configuration"));
+		}
+
+		/// <summary>The file as another ServerManager last committed it, while this one holds no changes.</summary>
+		XDocument Doc
+		{
+			get
+			{
+				string text = File.Exists(file) ? File.ReadAllText(file) : "<configuration />";
+				if (doc == null || (!changed && text != loaded))
+				{
+					doc = XDocument.Parse(text);
+					loaded = text;
+					doc.Changed += (sender, e) => changed = true;
+				}
+				return doc;
+			}
 		}
 
 		public static ServerManager OpenRemote(string serverName)
@@ -38,7 +55,7 @@ namespace Microsoft.Web.Administration
 			return new ServerManager(serverName);
 		}
 
-		XElement Host { get { return ConfigurationElement.Child(doc.Root, "system.applicationHost"); } }
+		XElement Host { get { return ConfigurationElement.Child(Doc.Root, "system.applicationHost"); } }
 
 		public SiteCollection Sites { get { return new SiteCollection(ConfigurationElement.Child(Host, "sites")); } }
 
@@ -46,12 +63,14 @@ namespace Microsoft.Web.Administration
 
 		public Configuration GetApplicationHostConfiguration()
 		{
-			return new Configuration(doc.Root);
+			return new Configuration(Doc.Root);
 		}
 
 		public void CommitChanges()
 		{
-			doc.Save(file);
+			Doc.Save(file);
+			loaded = File.ReadAllText(file);
+			changed = false;
 		}
 
 		public void Dispose() { }

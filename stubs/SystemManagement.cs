@@ -157,9 +157,17 @@ namespace System.Management
 			if (methodName != "Create" || ClassName != "Win32_Process")
 				throw new NotSupportedException(methodName);
 			string command = (string)args[0];
-			ProcessStartInfo start = Path.DirectorySeparatorChar == '/'
-				? new ProcessStartInfo("/bin/sh", "-c \"" + command.Replace('\\', '/').Replace("\"", "\\\"") + "\"")
-				: new ProcessStartInfo("cmd.exe", "/c " + command);
+			ProcessStartInfo start;
+			if (Path.DirectorySeparatorChar == '/')
+			{
+				command = command.Replace('\\', '/');
+				// A batch file runs as cmd.exe would run it: here, through sh.
+				if (Regex.IsMatch(command, @"^\S+\.(bat|cmd)(\s|$)", RegexOptions.IgnoreCase))
+					command = "sh " + command;
+				start = new ProcessStartInfo("/bin/sh", "-c \"" + command.Replace("\"", "\\\"") + "\"");
+			}
+			else
+				start = new ProcessStartInfo("cmd.exe", "/c " + command);
 			start.UseShellExecute = false;
 			using (Process process = Process.Start(start))
 			{

@@ -62,8 +62,10 @@ namespace ServerManager
 							continue;
 						ApplicationInfo app = (categoryInfo.appIDs ?? new string[0]).Select(info.AppByID)
 							.FirstOrDefault(a => a != null && Utils.IsStringsEqual(a.dllVersion.Split('|')[0], exe));
-						if (app != null)
-							category.WinServices.Add(new WinService(app, serviceName, category.Path));
+						if (app == null)
+							continue;
+						app.urlupd = info.urlupd;
+						category.WinServices.Add(new WinService(app, serviceName, category.Path));
 					}
 				}
 				return category;

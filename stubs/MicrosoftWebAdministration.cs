@@ -100,9 +100,7 @@ namespace Microsoft.Web.Administration
 
 	public class ConfigurationAttribute
 	{
-		internal ConfigurationAttribute(string name, object value) { Name = name; Value = value; }
-
-		public string Name { get; private set; }
+		internal ConfigurationAttribute(object value) { Value = value; }
 
 		public object Value { get; private set; }
 	}
@@ -133,7 +131,7 @@ namespace Microsoft.Web.Administration
 
 		public ConfigurationAttribute GetAttribute(string attributeName)
 		{
-			return new ConfigurationAttribute(attributeName, GetAttributeValue(attributeName));
+			return new ConfigurationAttribute(GetAttributeValue(attributeName));
 		}
 
 		public object GetAttributeValue(string attributeName)

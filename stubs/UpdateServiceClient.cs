@@ -58,8 +58,6 @@ namespace Allabex.WCF.UpdateService.Common.DTO
 {
 	public class FileContentDTO
 	{
-		public string FileName { get; set; }
-
 		public byte[] FileContent { get; set; }
 	}
 }
@@ -109,7 +107,7 @@ namespace Allabex.WCF.UpdateService.Client
 		public FileContentDTO GetVersionHistory(string productCode, Version version)
 		{
 			byte[] content = GetFileContent(productCode, version, HistoryFile, false);
-			return content == null ? null : new FileContentDTO { FileName = HistoryFile, FileContent = content };
+			return content == null ? null : new FileContentDTO { FileContent = content };
 		}
 
 		/// <summary>The version's files but its index and history, by name.</summary>

@@ -50,6 +50,27 @@ namespace ServerManager.Tests
 		}
 
 		[Fact]
+		public void CopyTakesTheApplicationWithoutItsLogsAndTemp()
+		{
+			string folder = host.AddApp("app1", Host.WebConfig("Текущий"));
+			foreach (string dir in new[] { "Logs", "Temp", "Data" })
+			{
+				Directory.CreateDirectory(Path.Combine(folder, dir));
+				File.WriteAllText(Path.Combine(folder, dir, "f.txt"), dir);
+			}
+
+			JObject app = Download(host.FirstApp(), "1.0.0.0", "copy");
+
+			string copy = (string)app["FolderUnziped"];
+			Assert.Equal(copy.Replace('\\', '/'), (string)app["FolderRealNewApp"]);
+			Assert.True(File.Exists(Path.Combine(copy, "BIN", "App.dll")));
+			Assert.True(File.Exists(Path.Combine(copy, "Data", "f.txt")));
+			Assert.False(Directory.Exists(Path.Combine(copy, "Logs")));
+			Assert.False(Directory.Exists(Path.Combine(copy, "Temp")));
+			Assert.Equal("Текущий", (string)Param(app, "Title")["Value"]);
+		}
+
+		[Fact]
 		public void InstallReplacesFilesKeepsConfigsAndRestartsThePool()
 		{
 			string folder = host.AddApp("app1", Host.WebConfig("Текущий"));

@@ -44,6 +44,23 @@ namespace ServerManager.Tests
 		}
 
 		[Fact]
+		public void AdjustCopyKeepsTheOriginal()
+		{
+			string folder = host.AddApp("app1", Host.WebConfig("t"));
+			string copy = Path.Combine(host.Www, "copy");
+			JObject app = host.FirstApp();
+			app["Mode"] = "copy";
+			app["PhisPath"] = copy;
+			app["Path"] = "/copy";
+
+			host.Call("adjust", "app", app.ToString());
+
+			Assert.True(File.Exists(Path.Combine(folder, "BIN", "App.dll")));
+			Assert.True(File.Exists(Path.Combine(copy, "BIN", "App.dll")));
+			Assert.Equal(new[] { "/app1", "/copy" }, host.Call("categories")[0]["AppSites"].Select(a => (string)a["Path"]));
+		}
+
+		[Fact]
 		public void AdjustRefusesAnEmptyVirtualPath()
 		{
 			host.AddApp("app1", Host.WebConfig("t"));

@@ -51,7 +51,7 @@ namespace ServerManager
 		{
 			if (Utils.IsStringsEqual(category.Type, "WinService"))
 			{
-				string scope = Utils.IsStringEmpty(category.Path) || Utils.IsStringsEqual(category.Path, "local") ? @"root\cimv2" : string.Format(@"\\{0}\root\cimv2", category.Path);
+				string scope = Utils.IsLocal(category.Path) ? @"root\cimv2" : string.Format(@"\\{0}\root\cimv2", category.Path);
 				using (var searcher = new ManagementObjectSearcher(new ManagementScope(scope), new SelectQuery("select * from Win32_Service")))
 				{
 					foreach (ManagementObject service in searcher.Get())

@@ -429,7 +429,8 @@ namespace Upd
         }
 
         /// <summary>
-        /// The configured application whose update code is appName, or null.
+        /// The configured application whose update code is appName, or null. The settings are the
+        /// same for every server.
         /// </summary>
         public static ApplicationInfo GetAppSettingsInfo(string appName, string server)
         {

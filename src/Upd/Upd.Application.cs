@@ -26,6 +26,9 @@ namespace Upd
         public List<AppSite> AppSites { get; set; }
         public List<ServerManager.WinService> WinServices { get; set; }
 
+        /// <summary>
+        /// For a neighbour's categories, read back from its JSON.
+        /// </summary>
         public Category()
         {
         }

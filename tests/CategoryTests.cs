@@ -79,14 +79,15 @@ namespace ServerManager.Tests
 		[Fact]
 		public void VersionsAndHistoryOfAProduct()
 		{
-			host.Publish("Demo.Web", "1.2.0.0", "Исправления");
-			host.Publish("Demo.Web", "1.3.0.0");
+			host.Publish("Demo.Web", "1.9.0.0");
+			host.Publish("Demo.Web", "1.10.0.0", "Исправления");
+			host.Publish("Demo.Web", "1.2.0.0");
 			var app = new JObject { ["AppName"] = "Demo.Web", ["UrlUpd"] = host.Repo };
 			JToken versions = host.Call("versions", "app", app.ToString());
-			Assert.Equal(new[] { "1.3.0.0", "1.2.0.0" }, versions.Select(v => (string)v["label"]));
-			Assert.Equal(new[] { "", "Просмотр" }, versions.Select(v => (string)v["value"]));
-			Assert.Equal("Исправления", (string)host.Call("history", "product", "Demo.Web", "version", "1.2.0.0"));
-			Assert.Equal("", (string)host.Call("history", "product", "Demo.Web", "version", "1.3.0.0"));
+			Assert.Equal(new[] { "1.10.0.0", "1.9.0.0", "1.2.0.0" }, versions.Select(v => (string)v["label"]));
+			Assert.Equal(new[] { "Просмотр", "", "" }, versions.Select(v => (string)v["value"]));
+			Assert.Equal("Исправления", (string)host.Call("history", "product", "Demo.Web", "version", "1.10.0.0"));
+			Assert.Equal("", (string)host.Call("history", "product", "Demo.Web", "version", "1.9.0.0"));
 
 			app["UrlUpd"] = Path.Combine(host.Dir, "nowhere");
 			Assert.Equal("Ошибка!", (string)host.Call("versions", "app", app.ToString())[0]["label"]);
@@ -95,12 +96,13 @@ namespace ServerManager.Tests
 		[Fact]
 		public void CategoryVersionsListEachApplicationNewestFirst()
 		{
+			host.Publish("Demo.Web", "1.9.0.0");
+			host.Publish("Demo.Web", "1.10.0.0");
 			host.Publish("Demo.Web", "1.2.0.0");
-			host.Publish("Demo.Web", "1.3.0.0");
 			JToken versions = host.Call("categoryVersions", "name", "Sites").Single();
 			Assert.Equal("Demo.Web", (string)versions["key"]);
-			Assert.Equal("1.3.0.0", (string)versions["value"]);
-			Assert.Equal(new[] { "1.3.0.0", "1.2.0.0" }, versions["Versions"].Select(v => (string)v[0]));
+			Assert.Equal("1.10.0.0", (string)versions["value"]);
+			Assert.Equal(new[] { "1.10.0.0", "1.9.0.0", "1.2.0.0" }, versions["Versions"].Select(v => (string)v[0]));
 			Assert.Empty(host.Call("categoryVersions", "name", "Services"));
 			Assert.Contains("Не найдена категория [Nope]", host.Fail("categoryVersions", "name", "Nope"));
 		}

@@ -67,12 +67,17 @@ namespace ServerManager.Tests
 		{
 			string exe = Path.Combine(host.Www, "svc", "Service.exe");
 			Directory.CreateDirectory(Path.GetDirectoryName(exe));
-			File.WriteAllText(exe, "#!/bin/sh\n[ \"$1\" = -u ] && rm -f \"$0\"\n");
+			// -u uninstalls the service; the executable and its config stay in the folder.
+			File.WriteAllText(exe, "#!/bin/sh\n[ \"$1\" = -u ] && touch \"$0.uninstalled\"\n");
+			File.WriteAllText(exe + ".config", "<configuration />");
 			Process.Start("chmod", "+x " + exe).WaitForExit();
 			string file = Services(Service("DemoSvc", exe, "Running"), Service("Twin", exe, "Running"));
 
-			host.Call("serviceDelete", "names", "[\"DemoSvc\"]", "removeFolder", "true");
+			Assert.Equal("OK", (string)host.Call("serviceDelete", "names", "[\"Twin\"]", "removeFolder", "false"));
+			Assert.True(File.Exists(exe));
+			Assert.False(File.Exists(exe + ".uninstalled"));
 
+			Assert.Equal("OK", (string)host.Call("serviceDelete", "names", "[\"DemoSvc\"]", "removeFolder", "true"));
 			Assert.False(Directory.Exists(Path.GetDirectoryName(exe)));
 			Assert.Equal(new[] { "Stopped", "Stopped" }, States(file));
 		}

@@ -99,11 +99,16 @@ namespace ServerManager.Tests
 			Directory.CreateDirectory(Path.Combine(folder, "Logs"));
 			File.WriteAllText(Path.Combine(folder, "Logs", "app.log"),
 				line + "LogConfiguration: started\r\n" + line + "short\r\n" +
-				line + "2015-03-07 14:05:09,250 ERROR admin [12] Ошибка связи: нет ответа\r\n");
+				line + "2015-03-07 14:05:09,250 ERROR admin [12] Ошибка связи: нет ответа\r\n" +
+				line + "2026-12-01 10:15:30,250 WARN alice 5 Не удалось открыть базу\r\n");
 
 			JToken logs = host.Call("logs", "app", host.FirstApp().ToString());
 
-			JToken entry = logs.Single();
+			Assert.Equal(2, logs.Count());
+			// The thread id 5 occurs in the date too: the message still begins after the thread field.
+			Assert.Equal("5", (string)logs[1]["Thread"]);
+			Assert.Equal("Не удалось открыть базу", ((string)logs[1]["Message"]).Trim());
+			JToken entry = logs[0];
 			Assert.Equal("2015-03-07T14:05:09.25", entry["EventDate"].ToString(Newtonsoft.Json.Formatting.None).Trim('"'));
 			Assert.Equal("ERROR", (string)entry["Severity"]);
 			Assert.Equal("admin", (string)entry["UserName"]);

@@ -547,7 +547,7 @@ namespace ServerManager
 						};
 						lock (listVersions) listVersions.Add(appver);
 					});
-					return listVersions.OrderByDescending(o => o.label).ToList();
+					return listVersions.OrderByDescending(o => new Version(o.label)).ToList();
 				}
 			}
 			catch (Exception ex)
@@ -936,7 +936,7 @@ namespace ServerManager
 					string severity = arrayField[0];
 					string userName = arrayField[1];
 					string thread = arrayField[2];
-					string message = str.Substring(str.IndexOf(thread) + thread.Length);
+					string message = str.Substring(26).TrimStart(new char[0]).Substring(severity.Length + userName.Length + thread.Length + 2);
 					LogList.Add(new LogClass { EventDate = Utils.DateTimeByValue(logDate), Severity = severity, UserName = userName, Thread = thread, Message = message });
 				}
 			}

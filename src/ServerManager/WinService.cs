@@ -284,8 +284,8 @@ namespace ServerManager
 				}
 
 				if (removeFolder) {
-					// Non-recursive delete: it throws if the folder still contains files.
-					Directory.Delete(Path.GetDirectoryName(pathname));
+					// Recursive delete: the folder goes with the files it still holds.
+					Directory.Delete(Path.GetDirectoryName(pathname), true);
 				}
 			}
 

@@ -78,9 +78,8 @@ namespace Upd
                         continue;
 
                     // Sorting and then reversing puts the versions in descending order, so element
-                    // 0 is taken as the latest. The order follows string comparison of the version
-                    // strings.
-                    appVersions.Sort();
+                    // 0 is taken as the latest. The version strings are compared as versions.
+                    appVersions.Sort((a, b) => new Version(a).CompareTo(new Version(b)));
                     appVersions.Reverse();
 
                     var lastVersion = appVersions[0];       //последняя версия продукт

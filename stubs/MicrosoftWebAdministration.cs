@@ -276,11 +276,14 @@ namespace Microsoft.Web.Administration
 		}
 
 		/// <summary>The certificateHash attribute holds the hash as hex digits.</summary>
+		/// <summary>Null when no certificate is assigned to the binding.</summary>
 		public byte[] CertificateHash
 		{
 			get
 			{
-				string hex = Text("certificateHash") ?? string.Empty;
+				string hex = Text("certificateHash");
+				if (hex == null)
+					return null;
 				return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray();
 			}
 		}

@@ -47,7 +47,9 @@ namespace ServerManager.Tests
 		public void UpdateImageComparesVersionsAsNumbers()
 		{
 			host.AddApp("app1", Host.WebConfig("t"));
-			Assert.Equal("galka.png", (string)host.FirstApp()["Img_update"]);
+			JToken app = host.FirstApp();
+			Assert.Equal("", (string)app["CurrVersion"]);
+			Assert.Equal("galka.png", (string)app["Img_update"]);
 			host.Publish("Demo.Web", "0.9.0.0");
 			Assert.Equal("galka.png", (string)host.FirstApp()["Img_update"]);
 			host.Publish("Demo.Web", "1.0.0.0");
@@ -62,6 +64,16 @@ namespace ServerManager.Tests
 			string folder = host.AddApp("app1", Host.WebConfig("t"));
 			File.Delete(Path.Combine(folder, "web.config"));
 			Assert.Empty(host.Call("categories")[0]["AppSites"]);
+		}
+
+		[Fact]
+		public void WithoutUserCategoriesTheCategoriesComeFromApplicationsXml()
+		{
+			string settings = Path.Combine(host.Root, "Settings");
+			File.WriteAllText(Path.Combine(settings, "usercategory.xml"), "");
+			string applications = Path.Combine(settings, "applications.xml");
+			File.WriteAllText(applications, File.ReadAllText(applications).Replace("</appInfo>", "<CategoriesInfos><cat name=\"Web\"><app_id>web</app_id></cat></CategoriesInfos></appInfo>"));
+			Assert.Equal("Web", (string)host.Call("categories").Single()["Name"]);
 		}
 
 		[Fact]

@@ -31,7 +31,7 @@ namespace ServerManager.Tests
 
 		static string Service(string name, string exe, string state)
 		{
-			return string.Format("<service Name=\"{0}\" PathName=\"&quot;{1}&quot; -k\" StartName=\"LocalSystem\" State=\"{2}\" Status=\"OK\" ProcessId=\"{3}\" />", name, exe, state, state == "Running" ? 7 : 0);
+			return string.Format("<service Name=\"{0}\" PathName=\"&quot;{1}&quot; -k\" StartName=\"LocalSystem\" State=\"{2}\" Status=\"OK\" ProcessId=\"{3}\" />", name, exe, state, state == "Running" ? name.Length : 0);
 		}
 
 		[Fact]
@@ -40,7 +40,8 @@ namespace ServerManager.Tests
 			string exe = Path.Combine(host.Www, "svc", "Service.exe");
 			Directory.CreateDirectory(Path.GetDirectoryName(exe));
 			File.Copy(Host.VersionedFile, exe);
-			string file = Services(Service("DemoSvc", exe, "Stopped"), Service("Twin", exe, "Running"), Service("Other", "/usr/bin/other", "Running"));
+			// Twin's path is unquoted, with an argument.
+			string file = Services(Service("DemoSvc", exe, "Stopped"), Service("Twin", exe, "Running").Replace("&quot;", ""), Service("Other", "/usr/bin/other", "Running"));
 			host.Publish("Demo.Service", "2.0.0.0");
 
 			JToken services = host.Call("services")["WinServices"];
@@ -65,17 +66,19 @@ namespace ServerManager.Tests
 		[Fact]
 		public void DeletingAServiceUninstallsItEndsItsProcessAndRemovesItsFolder()
 		{
-			string exe = Path.Combine(host.Www, "svc", "Service.exe");
+			string exe = Path.Combine(host.Www, "svc dir", "Service.exe");
 			Directory.CreateDirectory(Path.GetDirectoryName(exe));
 			// -u uninstalls the service; the executable and its config stay in the folder.
 			File.WriteAllText(exe, "#!/bin/sh\n[ \"$1\" = -u ] && touch \"$0.uninstalled\"\n");
 			File.WriteAllText(exe + ".config", "<configuration />");
-			Process.Start("chmod", "+x " + exe).WaitForExit();
+			Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
 			string file = Services(Service("DemoSvc", exe, "Running"), Service("Twin", exe, "Running"));
 
 			Assert.Equal("OK", (string)host.Call("serviceDelete", "names", "[\"Twin\"]", "removeFolder", "false"));
 			Assert.True(File.Exists(exe));
-			Assert.False(File.Exists(exe + ".uninstalled"));
+			Assert.True(File.Exists(exe + ".uninstalled"));
+			// DemoSvc runs the same executable and is left running.
+			Assert.Equal(new[] { "Running", "Stopped" }, States(file));
 
 			Assert.Equal("OK", (string)host.Call("serviceDelete", "names", "[\"DemoSvc\"]", "removeFolder", "true"));
 			Assert.False(Directory.Exists(Path.GetDirectoryName(exe)));
@@ -85,14 +88,16 @@ namespace ServerManager.Tests
 		[Fact]
 		public void ServerInfoShowsBindingsAndCertificateMappings()
 		{
+			// An https binding with no certificate assigned yet.
+			File.WriteAllText(host.IisFile, host.Iis.Replace("<bindings>", "<bindings><binding protocol=\"https\" bindingInformation=\"127.0.0.1:8443:\" />"));
 			JToken info = host.Call("serverInfo", "site", Site);
 			Assert.Equal("127.0.0.1", (string)info["HttpAddressBinding"]);
 			Assert.Equal("8081", (string)info["HttpPort"]);
 			Assert.Equal("sm.local", (string)info["HttpDNSName"]);
-			Assert.Null((string)info["HttpsPort"]);
+			Assert.Equal("8443", (string)info["HttpsPort"]);
 			Assert.Empty(info["ClientCerts"]);
 
-			string pem = "-----BEGIN CERTIFICATE-----\n" + Cert + "\n-----END CERTIFICATE-----\n";
+			string pem = "-----BEGIN CERTIFICATE-----\r\n" + Cert + "\r\n-----END CERTIFICATE-----\r\n";
 			Assert.Equal("OK", (string)host.Call("certAdd", "site", Site, "user", "bob", "pass", "1", "certs", new JArray(pem).ToString()));
 			Assert.Equal("OK" + Cert + "\n", (string)host.Call("certAdd", "site", Site, "user", "eve", "pass", "2", "certs", new JArray(Cert).ToString()));
 			JToken mapping = host.Call("serverInfo", "site", Site)["ClientCerts"].Single();

@@ -47,6 +47,8 @@ namespace ServerManager.Tests
 		public void AdjustCopyKeepsTheOriginal()
 		{
 			string folder = host.AddApp("app1", Host.WebConfig("t"));
+			// The pool stays stopping: the copy goes ahead once the wait for it ends.
+			File.WriteAllText(host.IisFile, host.Iis.Replace("state=\"Stopped\"", "state=\"Stopping\""));
 			string copy = Path.Combine(host.Www, "copy");
 			JObject app = host.FirstApp();
 			app["Mode"] = "copy";

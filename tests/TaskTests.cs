@@ -61,6 +61,11 @@ namespace ServerManager.Tests
 			Assert.Equal("Не переданы настройки старта события", (string)Start("none", false, null));
 			Assert.Equal(0, (int)host.Call("taskGet", "id", "idle")["Type"]);
 			Assert.Equal(0, (int)host.Call("taskGet", "id", "none")["Type"]);
+
+			// An existing task stays as it was.
+			Start("daily", false, new { Type = 2, BeginDateTime = DateTime.Today });
+			Assert.Equal("Данный вид события не поддерживается - 6", (string)Start("daily", false, new { Type = 6 }));
+			Assert.Equal(2, (int)host.Call("taskGet", "id", "daily")["Type"]);
 		}
 
 		[Fact]

@@ -133,7 +133,7 @@ namespace ServerManager
 				try
 				{
 					var users = JsonConvert.DeserializeObject(NameByUser, typeof (List<SiteName>)) as List<SiteName> ?? new List<SiteName>();
-					var fuckingUSers = users.DistinctBy(x => x.Path.ToLower()).ToList();
+					var fuckingUSers = users.DistinctBy(x => (x.Path ?? string.Empty).ToLower()).ToList();
 					var user = fuckingUSers.Find(x => x.Path == this.PhisPathReal);
 					if (user == null)
 						fuckingUSers.Add(new SiteName { Name = name, Path = PhisPathReal });
@@ -381,7 +381,7 @@ namespace ServerManager
 						versions.RemoveAll(t => t.Split('.')[0] != DBVersion.Split('.')[0] || ((t.Split('.')[1].Length == 1 ? "0" : "") + t.Split('.')[1]) != DBVersion.Split('.')[1]);
 					}
 					var currentVersion = (versions == null || versions.Count == 0) ? "" : versions[versions.Count - 1];
-					string versionHistory = GetAppVersionHistory(us, this.app.update, currentVersion);
+					string versionHistory = currentVersion == "" ? "" : GetAppVersionHistory(us, this.app.update, currentVersion);
 					return new string[] {currentVersion, versionHistory};
 				}
 			}
@@ -574,7 +574,8 @@ namespace ServerManager
 				if (PhisPathOld != null && !Utils.IsStringsEqual(PhisPathOld, PhisPath))
 				{
 					if (this.AppName != "Allabex.ServerManager" && CategoryName != "WinService")
-						do { } while (!AppPoolStop());
+						// Polls once a second, for up to 60 seconds, while the pool is still stopping.
+						for (int tries = 60; !AppPoolStop() && tries > 0; tries--) Thread.Sleep(1000);
 					if (CategoryName == "WinService") WinService.StartStopService(Path, new[] { Name }, false);
 					Utils.CopyDir(PhisPathOld, PhisPath, null, Mode == "edit");
 					PhisPathOld = PhisPath;
@@ -918,7 +919,7 @@ namespace ServerManager
 			{
 				return null;
 			}
-			string currentLogPath = System.IO.Path.Combine(PhisPath, logfolder);
+			string currentLogPath = System.IO.Path.Combine(PhisPathReal, logfolder);
 			List<LogClass> LogList = new List<LogClass>();
 			string[] fileEntries = Directory.GetFiles(currentLogPath);
 			foreach (string fileName in fileEntries)

@@ -249,7 +249,7 @@ namespace ServerManager
             {
                 // Pairs are written in the order the Dictionary enumerates them. This is insertion
                 // order for a Dictionary that only has adds, though the type does not promise it.
-                sb.AppendFormat("{0}<property name=\"{1}\" value=\"{2}\"/>\r\n", new string(' ', 20), key.Key, key.Value);
+                sb.AppendFormat("{0}<property name=\"{1}\" value=\"{2}\"/>\r\n", new string(' ', 20), key.Key, System.Security.SecurityElement.Escape(key.Value));
             }
             sb.AppendFormat("{0}</properties>\r\n", new string(' ', 16));
 
@@ -345,7 +345,7 @@ namespace ServerManager
         /// </summary>
         public string ToString(add add)
         {
-            var xxx = add.Value.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+            var xxx = add.Value.Split(new char[] { '.' });
             string server = string.Join(".", xxx, 1, xxx.Length - 2);
             // Indented by 12 spaces with no line break; the caller joins the lines.
             return string.Format("{4}<add name=\"{0}\" type=\"{1}\" server=\"{2}\" database=\"{3}\"/>",

@@ -158,14 +158,13 @@ namespace ServerManager
 
         public string ToString(add add)
         {
-            // The user name is taken from the text before the first '['; an empty user name makes
-            // val[0] the masked part, and a null Value throws.
-            string[] val = add.Value.Split(new char[] { '[' }, StringSplitOptions.RemoveEmptyEntries);
+            // The user name is taken from the text before the first '['; a null Value throws.
+            string[] val = add.Value.Split(new char[] { '[' });
             string sqlUserName = val[0];
             // A null key writes an empty password.
             string sqlUserPass = add.key ?? string.Empty;
 
-            return string.Format("{3}<add session=\"{0}\" user=\"{1}\" password=\"{2}\"/>", add.label, sqlUserName, sqlUserPass, new string(' ', 3 * ConfigSectionWithAdds.TAB_SIZE));
+            return string.Format("{3}<add session=\"{0}\" user=\"{1}\" password=\"{2}\"/>", System.Security.SecurityElement.Escape(add.label), System.Security.SecurityElement.Escape(sqlUserName), System.Security.SecurityElement.Escape(sqlUserPass), new string(' ', 3 * ConfigSectionWithAdds.TAB_SIZE));
         }
     
         [XmlAttribute("session")]
@@ -391,10 +390,10 @@ namespace ServerManager
                 }
             }
 
-            // Value is the type code followed by the short text of the properties, which ToString
-            // reads back after the first '['.
+            // Value is the type code (or, for a type name with no known code, that name) followed by
+            // the short text of the properties, which ToString reads back after the first '['.
             string value = string.Format("{0}{1}", 
-                this.StorageTypeCode,this.PrivatePropertiesConfig == null ? string.Empty : this.PrivatePropertiesConfig.GetShortDescription(this.StorageTypeCode));
+                string.IsNullOrEmpty(this.StorageTypeCode) ? this.StorageTypeName : this.StorageTypeCode,this.PrivatePropertiesConfig == null ? string.Empty : this.PrivatePropertiesConfig.GetShortDescription(this.StorageTypeCode));
 
             StringBuilder key = new StringBuilder();
 
@@ -412,20 +411,21 @@ namespace ServerManager
 
         public string ToString(add add)
         {
-            string [] val = add.Value.Split(new char[] { '[' }, StringSplitOptions.RemoveEmptyEntries);
+            string [] val = add.Value.Split(new char[] { '[' });
             string typecode = val[0];
 
+            // A type name, which holds its namespace's dots, goes back into type; a code into typecode.
             StringBuilder result = new StringBuilder
-                            (string.Format("{0}<add name=\"{1}\" typecode=\"{2}\">\r\n", new string(' ', 3 * ConfigSectionWithAdds.TAB_SIZE), add.label, typecode));
+                            (string.Format("{0}<add name=\"{1}\" {3}=\"{2}\">\r\n", new string(' ', 3 * ConfigSectionWithAdds.TAB_SIZE), add.label, typecode, typecode.Contains(".") ? "type" : "typecode"));
 
-            // Each "#" piece is split on ':'; a value containing ':' keeps only its first part,
-            // and unknown names are skipped.
+            // Each "#" piece is split at its first ':' into the name and its value; unknown names
+            // are skipped.
             string[] options = add.Key.Split(new char[] {'#'}, StringSplitOptions.RemoveEmptyEntries);
             string[] kv;
 
             foreach (var opt in options)
             {
-                kv = opt.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
+                kv = opt.Split(new char[] { ':' }, 2);
                 switch(kv[0])
                 {
                     case "isolationPolicy":

@@ -92,7 +92,7 @@ namespace ServerManager
 				this.HttpsPort = bindingHTTPS.EndPoint.Port.ToString();
 				// Default text used when the store cannot be read; replaced by the certificate
 				// serial if a store certificate's hash matches the binding hash.
-				this.HttpsCertInfo = "HASH:[" + Convert.ToBase64String(bindingHTTPS.CertificateHash) + "] (Удаленное хранилище сертификатов - недоступно!)";
+				this.HttpsCertInfo = "HASH:[" + Convert.ToBase64String(bindingHTTPS.CertificateHash ?? new byte[0]) + "] (Удаленное хранилище сертификатов - недоступно!)";
 
 				try {
 					X509Store store;
@@ -115,7 +115,7 @@ namespace ServerManager
 							};
 							ServerCerts.Add(c);
 
-							if (Convert.ToBase64String(myCert.GetCertHash()) == Convert.ToBase64String(bindingHTTPS.CertificateHash)) {
+							if (Convert.ToBase64String(myCert.GetCertHash()) == Convert.ToBase64String(bindingHTTPS.CertificateHash ?? new byte[0])) {
 								HttpsCertInfo = c[0];
 							}
 						}
@@ -170,7 +170,7 @@ namespace ServerManager
 				ConfigurationAttribute attributeCert = c.GetAttribute("certificate");
 				string certificate = attributeCert.Value.ToString();
 
-				ConfigurationAttribute attributeUserName = c.GetAttribute("username");
+				ConfigurationAttribute attributeUserName = c.GetAttribute("userName");
 				string userName = attributeUserName.Value.ToString();
 
 				ConfigurationAttribute attributeEnabled = c.GetAttribute("enabled");
@@ -247,11 +247,11 @@ namespace ServerManager
 					ConfigurationElement addElement = collection.CreateElement("add");
 					addElement["userName"] = user;
 					addElement["password"] = pass;
-					// Strips the PEM armor and newlines so the stored value matches the bare
-					// base64 form that FindElement compares against.
+					// Strips the PEM armor and line breaks (LF or CRLF) so the stored value matches
+					// the bare base64 form that FindElement compares against.
 					string base64 = cert64.Replace("-----BEGIN CERTIFICATE-----", "");
 					base64 = base64.Replace("-----END CERTIFICATE-----", "");
-					base64 = base64.Replace("\n", "");
+					base64 = base64.Replace("\n", "").Replace("\r", "");
 					base64 = base64.Trim();
 					addElement["certificate"] = base64;
 

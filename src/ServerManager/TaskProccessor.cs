@@ -20,12 +20,6 @@ namespace ServerManager
                     {
                         return "Задача уже запущена. Ожидайте завершения";
                     }
-                    else
-                    {
-                        // A stopped task with the same ID is deleted first so that the
-                        // registration below replaces it.
-                        ts.RootFolder.DeleteTask(taskID, false);
-                    }
                 }
 
                 TaskDefinition td = ts.NewTask();
@@ -79,7 +73,9 @@ namespace ServerManager
 
 
                 // Registration happens only after a trigger and an action are set; the early
-                // returns leave no task behind.
+                // returns leave an existing task as it was. A stopped task with the same ID is
+                // deleted just before, so that the registration replaces it.
+                ts.RootFolder.DeleteTask(taskID, false);
                 ts.RootFolder.RegisterTaskDefinition(taskID, td);
             }
             return string.Empty;

@@ -74,9 +74,8 @@ namespace ServerManager
                 // Получаем файл
                 var fileString = Utils.GetTextFromFile(filePath);
 
-                // An empty file stops the whole save, not just this file, so later files in
-                // FileParams are left unwritten.
-                if (Utils.IsStringEmpty(fileString)) return;
+                // An empty file is skipped; later files in FileParams are still written.
+                if (Utils.IsStringEmpty(fileString)) continue;
                 
                 //@note: здесь запись не через объектную сериализацию по учетам что Deserialize делает слишком грубо и это не всегда обратимо, +это будет
                 //решением для обновлений в которые эту логику включили новую а к старой настройке не добавили 
@@ -102,17 +101,17 @@ namespace ServerManager
                                 //такой ветки настроек в файле просто еще не было
                                 continue;                            
                             }
-                            // The tail from the "/>" followed by a comment onward is kept, and
-                            // everything before it is rewritten. Any other attributes on the
-                            // element, such as label, are therefore dropped. Values are inserted
-                            // without XML escaping.
-                            var idxApp = Regex.Match(fileString.Substring(beginIdxApp), "/>[\\r\\t\\s\\n]*<!--");
+                            // The tail from the element's own "/>" onward, with the comment that
+                            // may follow it, is kept, and everything before it is rewritten. Any
+                            // other attributes on the element are therefore dropped. The value is
+                            // XML-escaped.
+                            var idxApp = Regex.Match(fileString.Substring(beginIdxApp), "/>");
                             {
                                 var innerNodepos = idxApp.Index;//общая длина окончания строки записи настройки
                                 //часть с завершающим от < по --
                                 fileString = string.Format("{0}{1}{2}", 
                                     fileString.Substring(0, beginIdxApp),
-                                    string.Format("<add {0}=\"{1}\" {2}=\"{3}\"", namepart, @add.key, valuepart, @add.Value),
+                                    string.Format("<add {0}=\"{1}\" {2}=\"{3}\"", namepart, @add.key, valuepart, System.Security.SecurityElement.Escape(@add.Value)),
                                     fileString.Substring(beginIdxApp+innerNodepos));
                             }
                         continue;
@@ -142,12 +141,11 @@ namespace ServerManager
                                     }
                                     //кеш
                                     var dbcache = parameters.FindAll(delegate(@add s) { return s.group == "База данных кеша"; });
-                                    if (dbcache.Count() > 0)
+                                    var idxAppCache = fileString.IndexOf("<cache Type=\"PostgreSql\"", StringComparison.Ordinal);
+                                    // Without a PostgreSql cache element only the cache is left
+                                    // as it is; the section bookkeeping below still runs.
+                                    if (dbcache.Count() > 0 && idxAppCache != -1)
                                     {
-                                        var idxAppCache = fileString.IndexOf("<cache Type=\"PostgreSql\"", StringComparison.Ordinal);
-                                        // If there is no PostgreSql cache element, this moves on
-                                        // to the next add and skips the section bookkeeping below.
-                                        if (idxAppCache == -1) continue;
                                         var idxAppCache2 = Regex.Match(fileString.Substring(idxAppCache), "/>");
                                         var cacheInternalInner = idxAppCache2.Index;
                                         var server = dbcache.Find(s=>s.key =="CacheServer");
@@ -156,7 +154,7 @@ namespace ServerManager
                                         var password = dbcache.Find(s=>s.key =="CachePassword");
                                         fileString = string.Format("{0}{1}{2}",
                                             fileString.Substring(0, idxAppCache),
-                                            string.Format("<cache Type=\"PostgreSql\" Server=\"{0}\" Database=\"{1}\" Username=\"{2}\" Password = \"{3}\"", server.value, database.value, userName.value, password.value),
+                                            string.Format("<cache Type=\"PostgreSql\" Server=\"{0}\" Database=\"{1}\" Username=\"{2}\" Password = \"{3}\"", System.Security.SecurityElement.Escape(server.value), System.Security.SecurityElement.Escape(database.value), System.Security.SecurityElement.Escape(userName.value), System.Security.SecurityElement.Escape(password.value)),
                                             fileString.Substring(idxAppCache+cacheInternalInner));
                                         //убрать обертку коммента
                                         fileString = fileString.Replace("<!-- ************** Настройка кэша вэб сервера (по умолчанию sqlite) ***********-->", "<!--Настройка кэша вэб сервера-->");
@@ -329,14 +327,15 @@ namespace ServerManager
             get
             {
                 // The getter copies Key/Value into key/value and tags the group, so callers can
-                // use the lowercase fields. It throws if Syss or its add array is missing.
-                foreach (var a in Syss.add)
+                // use the lowercase fields. It throws if Syss is missing; with no add elements it
+                // is empty.
+                foreach (var a in Syss.add ?? new add[0])
                 {
                     a.key = a.Key;
                     a.value = a.Value;
                     a.group = "SystemSettings";
                 }
-                return Syss.add;
+                return Syss.add ?? new add[0];
             }
         }
     }
@@ -358,16 +357,16 @@ namespace ServerManager
             get
             {
                 // This is the reverse of the SystemSettings mapping: lowercase values go into
-                // Key/Value and the entry is marked as an appSetting. It throws if no add elements
-                // were read.
-                foreach (var a in add)
+                // Key/Value and the entry is marked as an appSetting. With no add elements it is
+                // empty.
+                foreach (var a in add ?? new add[0])
                 {
                     a.Key = a.key;
                     a.Value = a.value;
                     a.isAppSetting = true;
                     a.group = "appSettings";
                 }
-                return add;
+                return add ?? new add[0];
             }
         }
     }

@@ -184,7 +184,9 @@ namespace ServerManager
 				return wetPath.Split('"')[1];
 			}
 			else {
-				return wetPath;
+				// An unquoted path ends at ".exe", e.g. "C:\s\s.exe -k" gives C:\s\s.exe.
+				int args = wetPath.IndexOf(".exe ", StringComparison.OrdinalIgnoreCase);
+				return args > -1 ? wetPath.Substring(0, args + 4) : wetPath;
 			}
 		}
 
@@ -264,6 +266,7 @@ namespace ServerManager
 			foreach (string svcName in svcNames) {
 				ManagementObject service = GetWMI(svcName, srvName);
 				string pathname;
+				string processId = service["ProcessId"].ToString();
 
 				if (service["Started"].Equals(true)) {
 					service.InvokeMethod("StopService", null);
@@ -271,21 +274,20 @@ namespace ServerManager
 
 				pathname = NormalizePath(service["PathName"].ToString());
 
-				if (removeFolder) {
-					// Runs the executable with -u on the target host before its files are removed.
-					Utils.RemoteExec(pathname + " -u", srvName);
-				}
+				// Runs the executable with -u on the target host to uninstall the service, before its
+				// files are removed.
+				Utils.RemoteExec("\"" + pathname + "\" -u", srvName);
 
-				// Ends any still-running process with the same file name, which may belong to a
-				// different service using that name.
+				// Ends the service's own process if it still runs; a process of another service or
+				// program with the same file name is left alone.
 				ManagementObject PrcSvc = WinService.GetWMIProc(Path.GetFileName(pathname), srvName);
-				if (PrcSvc != null) {
+				if (PrcSvc != null && PrcSvc["ProcessId"].ToString() == processId) {
 					PrcSvc.InvokeMethod("Terminate", null);
 				}
 
 				if (removeFolder) {
 					// Recursive delete: the folder goes with the files it still holds.
-					Directory.Delete(Path.GetDirectoryName(pathname), true);
+					Directory.Delete(Utils.RealFolder(Path.GetDirectoryName(pathname), srvName), true);
 				}
 			}
 

@@ -102,11 +102,11 @@ namespace Upd
                             continue;
                         }
 
-                        // The search starts at the matched add and finds the first "/>" followed
-                        // by a comment. Everything from that "/>" on is kept, so the label comment
-                        // after the element is preserved. Only the key and value attributes are
-                        // rewritten.
-                        System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(strWebConfig.Substring(aIdx), @"/>[\r\t\s\n]*<!--");
+                        // The search starts at the matched add and finds its own "/>". Everything
+                        // from that "/>" on is kept, so a label comment after the element is
+                        // preserved. Only the key and value attributes are rewritten, the value
+                        // XML-escaped.
+                        System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(strWebConfig.Substring(aIdx), @"/>");
                         int aFirst = m.Index;
 
                         // Example: '<add key="A" value="1" />  <!-- label=X -->' becomes '<add
@@ -117,7 +117,7 @@ namespace Upd
                                                                    keyName,
                                                                    addItem.key,
                                                                    valueName,
-                                                                   addItem.value),
+                                                                   System.Security.SecurityElement.Escape(addItem.value)),
                                                      strWebConfig.Substring(aIdx + aFirst));
 
                         // Simple settings are patched in place and never reach the section logic
@@ -127,8 +127,8 @@ namespace Upd
                 }
 
                 // The text is parsed again for every parameter, so each parse sees the edits
-                // already made in this loop.
-                var webConfig = configuration.FromXml(strWebConfig);
+                // already made in this loop. The default namespace is renamed away, as on read.
+                var webConfig = configuration.FromXml(strWebConfig.Replace("<configuration xmlns=", "<configuration noneed="));
 
                 if (webConfig == null)
                 {
@@ -330,7 +330,7 @@ namespace Upd
         {
             get
             {
-                foreach (var a in add)
+                foreach (var a in add ?? new add[0])
                 {
                     a.Key = a.key;
                     a.Value = a.value;
@@ -338,7 +338,7 @@ namespace Upd
                     a.group = "appSettings";
                 }
 
-                return add;
+                return add ?? new add[0];
             }
         }
     }
@@ -395,7 +395,7 @@ namespace Upd
                 appInfo info = serializerApps.Deserialize(strAppReader) as appInfo;
 
                 StringReader strUsrReader = new StringReader(strUsrCfg);
-                if (!Utils.IsStringEmpty(strUsrReader))
+                if (!Utils.IsStringEmpty(strUsrCfg))
                 {
                     XmlSerializer serializerUsrs = new XmlSerializer(typeof(userCategories));
                     userCategories usrInfo = serializerUsrs.Deserialize(strUsrReader) as userCategories;
@@ -807,16 +807,22 @@ namespace Upd
 
                 return null;
             }
-            System.Management.ManagementObject wmi = new System.Management.ManagementObject(string.Format("Win32_Service.Name='{0}'",
-                                                                 EscapeWql(prcName)));
-            wmi.Get();
+            // Locally the process is looked up among Win32_Process too; null when none runs.
+            System.Management.SelectQuery query = new System.Management.SelectQuery("select * from Win32_Process where name = '" + EscapeWql(prcName) + "'");
+            using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher(query))
+            {
+                foreach (System.Management.ManagementObject managementObject in searcher.Get())
+                {
+                    return managementObject;
+                }
+            }
 
-            return wmi;
+            return null;
         }
 
         /// <summary>
-        /// Example: "\"C:\\Svc\\a.exe\" -x" gives "C:\\Svc\\a.exe". An unquoted path is returned
-        /// unchanged, arguments included.
+        /// Example: "\"C:\\Svc\\a.exe\" -x" gives "C:\\Svc\\a.exe". An unquoted path ends at ".exe",
+        /// so "C:\\Svc\\a.exe -x" gives the same.
         /// </summary>
         private static string NormalizePath(string wetPath)
         {
@@ -825,7 +831,8 @@ namespace Upd
                 return wetPath.Split('"')[1];
             }
 
-            return wetPath;
+            int args = wetPath.IndexOf(".exe ", StringComparison.OrdinalIgnoreCase);
+            return args > -1 ? wetPath.Substring(0, args + 4) : wetPath;
         }
 
         private string GetAppVersion()
@@ -867,15 +874,15 @@ namespace Upd
         }
 
         /// <summary>
-        /// The service is stopped, uninstalled through its own "-u" switch, and any leftover
-        /// process is terminated before the folder is deleted. Directory.Delete without recursion
-        /// succeeds only when the folder is empty.
+        /// The service is stopped, uninstalled through its own "-u" switch, and its own leftover
+        /// process is terminated before the folder, with what it holds, is deleted.
         /// </summary>
         public static void DeleteServices(string srvName, string[] svcNames, bool removeFolder)
         {
             foreach (string s in svcNames)
             {
                 System.Management.ManagementObject wmi = GetWMI(s, srvName);
+                string processId = wmi["ProcessId"].ToString();
 
                 if (wmi["Started"].Equals(true))
                 {
@@ -884,21 +891,18 @@ namespace Upd
 
                 string srv = NormalizePath(wmi["PathName"].ToString());
 
-                if (removeFolder)
-                {
-                    Utils.RemoteExec(srv + " -u", srvName);
-                }
+                Utils.RemoteExec("\"" + srv + "\" -u", srvName);
 
                 System.Management.ManagementObject wmiProc = GetWMIProc(Path.GetFileName(srv), srvName);
 
-                if (wmiProc != null)
+                if (wmiProc != null && wmiProc["ProcessId"].ToString() == processId)
                 {
                     wmiProc.InvokeMethod("Terminate", null);
                 }
 
                 if (removeFolder)
                 {
-                    Directory.Delete(Path.GetDirectoryName(srv));
+                    Directory.Delete(Utils.RealFolder(Path.GetDirectoryName(srv), srvName), true);
                 }
             }
         }

@@ -163,13 +163,13 @@ namespace Upd
 
     public string ToString(add add)
     {
-      // The user is the text before the first '['. This breaks if the user name itself contains
-      // '['.
-      string[] valParts = add.Value.Split(new[] { '[' }, StringSplitOptions.RemoveEmptyEntries);
+      // The user is the text before the first '[', empty when there is none. This breaks if the
+      // user name itself contains '['.
+      string[] valParts = add.Value.Split(new[] { '[' });
       string user = valParts[0];
       string password = add.key ?? string.Empty; 
       return string.Format(@"{3}<add session=""{0}"" user=""{1}"" password=""{2}""/>",
-                          add.label, user, password, new string(' ', 3 * ConfigSectionWithAdds.TAB_SIZE));
+                          System.Security.SecurityElement.Escape(add.label), System.Security.SecurityElement.Escape(user), System.Security.SecurityElement.Escape(password), new string(' ', 3 * ConfigSectionWithAdds.TAB_SIZE));
     }
     
     [XmlAttribute("session")]

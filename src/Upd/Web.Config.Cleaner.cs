@@ -258,8 +258,8 @@ namespace Upd
             }
 
             // Only Redis and File add a bracketed property summary. For other codes, Value is just
-            // the code.
-            string Value = string.Format("{0}{1}", StorageTypeCode, PrivatePropertiesConfig == null ? string.Empty : PrivatePropertiesConfig.GetShortDescription(StorageTypeCode));
+            // the code; a class name with no known code stands in its place.
+            string Value = string.Format("{0}{1}", string.IsNullOrEmpty(StorageTypeCode) ? StorageTypeName : StorageTypeCode, PrivatePropertiesConfig == null ? string.Empty : PrivatePropertiesConfig.GetShortDescription(StorageTypeCode));
 
             StringBuilder keys = new StringBuilder();
             if (IsolationPolicyConfig != null)
@@ -288,18 +288,18 @@ namespace Upd
         /// </summary>
         public string ToString(add add)
         {
-            // The text before the first "[" is the type code. The text after it is the property
-            // summary.
-            string[] valuesName = add.Value.Split(new char[] { '[' }, StringSplitOptions.RemoveEmptyEntries);
+            // The text before the first "[" is the type code, or a class name, which holds dots and
+            // goes back into type. The text after it is the property summary.
+            string[] valuesName = add.Value.Split(new char[] { '[' });
             string code = valuesName[0];
-            StringBuilder strAdd = new StringBuilder(string.Format("{0}<add name=\"{1}\" typecode=\"{2}\">\r\n", new string(' ', 12), add.label, code));
+            StringBuilder strAdd = new StringBuilder(string.Format("{0}<add name=\"{1}\" {3}=\"{2}\">\r\n", new string(' ', 12), add.label, code, code.Contains(".") ? "type" : "typecode"));
 
             string[] cmds = add.Key.Split(new char[] { '#' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string cmd in cmds)
             {
-                // Each command has the form "name:payload". Names other than the two known
-                // policies produce no markup.
-                string[] values = cmd.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
+                // Each command has the form "name:payload", split at the first ':'; the payload
+                // may be empty. Names other than the two known policies produce no markup.
+                string[] values = cmd.Split(new char[] { ':' }, 2);
                 switch (values[0])
                 {
                     case "isolationPolicy":
@@ -528,7 +528,7 @@ namespace Upd
             propsList.AppendFormat("{0}<properties>\r\n", new string(' ', 16));
             foreach (var el in props)
             {
-                propsList.AppendFormat("{0}<property name=\"{1}\" value=\"{2}\"/>\r\n", new string(' ', 20), el.Key, el.Value);
+                propsList.AppendFormat("{0}<property name=\"{1}\" value=\"{2}\"/>\r\n", new string(' ', 20), el.Key, System.Security.SecurityElement.Escape(el.Value));
             }
             propsList.AppendFormat("{0}</properties>\r\n", new string(' ', 16));
 
@@ -597,9 +597,9 @@ namespace Upd
 
         public string ToString(add add)
         {
-            // Reads the first two dot-separated parts back as server and database. The round trip
-            // matches only when neither part contains a ".".
-            string[] valuesName = add.Value.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+            // Splits at the last dot: the server before it (which may hold dots, or be "."), the
+            // database after it. The round trip matches when the database name holds no ".".
+            string[] valuesName = { add.Value.Substring(0, add.Value.LastIndexOf('.')), add.Value.Substring(add.Value.LastIndexOf('.') + 1) };
             return string.Format(
                 "{3}<add name=\"{0}\" server=\"{1}\" database=\"{2}\"/>", 
                 add.Key,

@@ -23,7 +23,7 @@ stop() {
 }
 if [ "${1:-}" = stop ]; then stop; exit 0; fi
 
-[ -f "$here/src/bin/ServerManager.dll" ] || dotnet build "$here/src/ServerManager.csproj" -v q
+[ -f "$here/src/bin/ServerManager.dll" ] || dotnet build "$here/src/ServerManager.csproj" -v q >&2
 if [ "$root" != "$here/src" ]; then rm -rf "$root/bin"; cp -r "$here/src/bin" "$root/bin"; fi
 mkdir -p "$run" "$SERVERMANAGER_STATE" "$root/TEMP"
 if [ ! -f "$SERVERMANAGER_STATE/applicationHost.config" ]; then

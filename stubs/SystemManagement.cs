@@ -16,8 +16,6 @@ using ServerManager.Stubs;
 
 namespace System.Management
 {
-	public class ConnectionOptions { }
-
 	public class InvokeMethodOptions { }
 
 	public class ManagementScope

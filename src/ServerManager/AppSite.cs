@@ -932,12 +932,12 @@ namespace ServerManager
 				{
 					if (str.Contains("LogConfiguration") || str.Length < 26)
 						continue;
-					string logDate = str.Substring(0, 25).TrimStart(new char[0]);
-					string[] arrayField = str.Substring(26).TrimStart(new char[0]).Split(' ');
+					string logDate = str.Substring(0, 25).TrimStart();
+					string[] arrayField = str.Substring(26).TrimStart().Split(' ');
 					string severity = arrayField[0];
 					string userName = arrayField[1];
 					string thread = arrayField[2];
-					string message = str.Substring(26).TrimStart(new char[0]).Substring(severity.Length + userName.Length + thread.Length + 2);
+					string message = str.Substring(26).TrimStart().Substring(severity.Length + userName.Length + thread.Length + 2);
 					LogList.Add(new LogClass { EventDate = Utils.DateTimeByValue(logDate), Severity = severity, UserName = userName, Thread = thread, Message = message });
 				}
 			}

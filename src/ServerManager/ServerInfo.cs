@@ -181,7 +181,7 @@ namespace ServerManager
 				X509Certificate2 objCert = new X509Certificate2(Convert.FromBase64String(certificate));
 				ClientCertsType item = new ClientCertsType();
 				item.Cert64 = certificate;
-				item.Subject = objCert.Subject.ToString();
+				item.Subject = objCert.Subject;
 				item.BeginDate = objCert.NotBefore.ToString();
 				item.EndDate = objCert.NotAfter.ToString();
 				item.Enabled = enabled;

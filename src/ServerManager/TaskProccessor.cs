@@ -104,8 +104,7 @@ namespace ServerManager
                 if (ts.RootFolder.Tasks.Exists(taskID))
                 {
                     var task = ts.RootFolder.Tasks[taskID];
-                    var type = task.Definition.Triggers[0].TriggerType;
-                    shed.Type = (int)type;
+                    shed.Type = (int)task.Definition.Triggers[0].TriggerType;
                     shed.BeginDateTime = task.Definition.Triggers[0].StartBoundary;
                     shed.Text = task.Definition.Triggers[0].ToString();
                     if(task.State == TaskState.Running)

@@ -127,7 +127,6 @@ namespace ServerManager
 		{
 			if (!Utils.IsStringEmpty(srvName) && !Utils.IsStringsEqual(srvName, "local")) {
 				// Подключение к удаленному хосту 
-				ConnectionOptions options = new ConnectionOptions();
 				ManagementScope scope = new ManagementScope("\\\\" + srvName + "\\root\\cimv2");
 				SelectQuery query = new SelectQuery("select * from Win32_Service where name = '" + EscapeWql(svcName) + "'");
 				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query)) {
@@ -153,7 +152,6 @@ namespace ServerManager
 		{
 			if (!Utils.IsStringEmpty(srvName) && !Utils.IsStringsEqual(srvName, "local")) {
 				// Подключение к удаленному хосту 
-				ConnectionOptions options = new ConnectionOptions();
 				ManagementScope scope = new ManagementScope("\\\\" + srvName + "\\root\\cimv2");
 				SelectQuery query = new SelectQuery("select * from Win32_Process where name = '" + EscapeWql(prcName) + "'");
 				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query)) {
@@ -205,7 +203,7 @@ namespace ServerManager
 			string UseProxy = ConfigurationManager.AppSettings["UseProxy"];
 			string ProxyURL = ConfigurationManager.AppSettings["ProxyURL"];
 
-			serverParams.UseProxy = UseProxy == "true" ? true : false;
+			serverParams.UseProxy = UseProxy == "true";
 			serverParams.Proxy = new ProxyConnectionParams(ProxyURL);
 
 			if (serverParams.UseProxy) {

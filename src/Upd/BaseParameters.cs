@@ -761,7 +761,6 @@ namespace Upd
             // root\cimv2, returning the first match or null.
             if (!Utils.IsStringEmpty(srvName) && !Utils.IsStringsEqual(srvName, "local"))
             {
-                System.Management.ConnectionOptions conOpts = new System.Management.ConnectionOptions();
                 System.Management.ManagementScope scopes = new System.Management.ManagementScope(@"\\" + srvName + @"\root\cimv2");
                 System.Management.SelectQuery sQuery = new System.Management.SelectQuery("select * from Win32_Service where name = '" + EscapeWql(svcName) + "'");
                 using (System.Management.ManagementObjectSearcher managementObjectSearcher = new System.Management.ManagementObjectSearcher(scopes, sQuery))
@@ -789,7 +788,6 @@ namespace Upd
         {
             if (!Utils.IsStringEmpty(srvName) && !Utils.IsStringsEqual(srvName, "local"))
             {
-                System.Management.ConnectionOptions conOpts = new System.Management.ConnectionOptions();
                 System.Management.ManagementScope scopes =
                     new System.Management.ManagementScope(@"\\" + srvName + @"\root\cimv2");
                 System.Management.SelectQuery sQuery =

@@ -82,12 +82,10 @@ namespace ServerManager
                 // Keeps everything up to and including "<name>" (length of name plus 2 for the
                 // angle brackets), then the new lines, an eight-space indent and everything from
                 // the closing tag on.
-                string result = String.Format("{0}\r\n{1}{2}{3}",
+                return String.Format("{0}\r\n{1}{2}{3}",
                     strWebConfig.Substring(0, GetStartIdx(strWebConfig) + Description.SectionName.Length + 2),
                     newContent, new String(' ', 2 * TAB_SIZE),
                     strWebConfig.Substring(GetEndIdx(strWebConfig)));
-
-                return result;
             }
             catch
             {
@@ -404,9 +402,7 @@ namespace ServerManager
             if (RemovePolicyConfig != null)
                 key.AppendFormat("#removePolicy:{0}", RemovePolicyConfig);
 
-            add result = new add{ group = "Storages", Key = key.ToString(), label = this.Name, value = value, Value = value };
-
-            return result;
+            return new add{ group = "Storages", Key = key.ToString(), label = this.Name, value = value, Value = value };
         }
 
         public string ToString(add add)

@@ -297,9 +297,7 @@ namespace ServerManager
         {
             StringReader strReader = new StringReader(strCfg);
             XmlSerializer serializer = new XmlSerializer(typeof(configuration));
-            configuration configs = serializer.Deserialize(strReader) as configuration;
-
-            return configs;
+            return serializer.Deserialize(strReader) as configuration;
         }
 
         [XmlIgnore]

@@ -302,15 +302,13 @@ namespace Upd
         {
             get
             {
-                var result = new StoragesList()
+                return new StoragesList()
                 {
                     ViewCache,
                     SessionStorage,
                     UserNameStorage,
                     OutcomeStorage
                 };
-
-                return result;
             }
         }
     }

@@ -79,14 +79,12 @@ namespace Upd
         // The text up to the end of "<name>" (start + name length + 2 for the angle brackets) is
         // kept. The regenerated lines follow, then eight spaces of indent before the closing tag
         // and the rest of the file.
-        string result = string.Format("{0}\r\n{1}{2}{3}",
+        return string.Format("{0}\r\n{1}{2}{3}",
                              strWebConfig.Substring(0,
                                                           GetStartIdx(strWebConfig) + Description.SectionName.Length + 2),
                              sb,
                              new string(' ', 8),
                              strWebConfig.Substring(GetEndIdx(strWebConfig)));
-
-        return result;
       }
       catch
       {

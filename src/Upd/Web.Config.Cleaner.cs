@@ -271,7 +271,7 @@ namespace Upd
                 keys.AppendFormat("#removePolicy:{0}", RemovePolicyConfig);
             }
 
-            add Add = new add()
+            return new add()
             {
                 group = "Storages",
                 Key = keys.ToString(),
@@ -279,7 +279,6 @@ namespace Upd
                 value = Value,
                 Value = Value
             };
-            return Add;
         }
 
         /// <summary>
@@ -583,7 +582,7 @@ namespace Upd
         {
             // For example, server "srv" and database "db" give "srv.db".
             var value = string.Format("{0}.{1}", Server, Database);
-            var res = new add()
+            return new add()
             {
                 group = "DatabaseList",
                 key = Name,
@@ -592,7 +591,6 @@ namespace Upd
                 value = value,
                 Value = value,
             };
-            return res;
         }
 
         public string ToString(add add)

@@ -129,17 +129,17 @@ namespace ServerManager
 				var name = value;
 				if (Utils.IsStringEmpty(name))
 					return;
-				var NameByUser = Utils.GetTextFromFile(Utils.UserInfoPath);
+				var usersText = Utils.GetTextFromFile(Utils.UserInfoPath);
 				try
 				{
-					var users = JsonConvert.DeserializeObject(NameByUser, typeof (List<SiteName>)) as List<SiteName> ?? new List<SiteName>();
-					var fuckingUSers = users.DistinctBy(x => (x.Path ?? string.Empty).ToLower()).ToList();
-					var user = fuckingUSers.Find(x => x.Path == this.PhisPathReal);
+					var users = JsonConvert.DeserializeObject(usersText, typeof (List<SiteName>)) as List<SiteName> ?? new List<SiteName>();
+					var distinctUsers = users.DistinctBy(x => (x.Path ?? string.Empty).ToLower()).ToList();
+					var user = distinctUsers.Find(x => x.Path == this.PhisPathReal);
 					if (user == null)
-						fuckingUSers.Add(new SiteName { Name = name, Path = PhisPathReal });
+						distinctUsers.Add(new SiteName { Name = name, Path = PhisPathReal });
 					else
 						user.Name = name;
-					var res = UtilsConvert.ConvertJsonNS(fuckingUSers);
+					var res = UtilsConvert.ConvertJsonNS(distinctUsers);
 					Utils.SaveTextToFile(Utils.UserInfoPath, res);
 				}
 				catch (Exception)

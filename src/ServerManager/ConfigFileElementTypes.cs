@@ -345,11 +345,11 @@ namespace ServerManager
         /// </summary>
         public string ToString(add add)
         {
-            var xxx = add.Value.Split(new char[] { '.' });
-            string server = string.Join(".", xxx, 1, xxx.Length - 2);
+            var parts = add.Value.Split(new char[] { '.' });
+            string server = string.Join(".", parts, 1, parts.Length - 2);
             // Indented by 12 spaces with no line break; the caller joins the lines.
             return string.Format("{4}<add name=\"{0}\" type=\"{1}\" server=\"{2}\" database=\"{3}\"/>",
-                add.Key, xxx[0], server, xxx[xxx.Length - 1], new string(' ', 12));
+                add.Key, parts[0], server, parts[parts.Length - 1], new string(' ', 12));
         }
         #endregion
 

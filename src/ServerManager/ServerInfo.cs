@@ -230,7 +230,7 @@ namespace ServerManager
 		/// </summary>
 		public static string SaveCertString(string server, string siteName, string user, string pass, List<string> certs64)
 		{
-			string st_retune = "OK";
+			string result = "OK";
 
 			if (certs64 == null)
 				return "ERROR";
@@ -259,7 +259,7 @@ namespace ServerManager
 					// existing mapping is left unchanged rather than updated.
 					ConfigurationElement cPOS = ServerInfo.FindElement(collection, "add", new string[] { "certificate", base64 });
 					if (cPOS != null) {
-						st_retune += base64 + "\n";
+						result += base64 + "\n";
 
 						continue;
 					}
@@ -272,7 +272,7 @@ namespace ServerManager
 				mgr.CommitChanges();
 			}
 
-			return st_retune;
+			return result;
 		}
 
 		/// <summary>

@@ -174,17 +174,17 @@ namespace ServerManager
 			}
 		}
 
-		internal static string NormalizePath(string wetPath)
+		internal static string NormalizePath(string rawPath)
 		{
-			if (wetPath.IndexOf('"') > -1) {
+			if (rawPath.IndexOf('"') > -1) {
 				// Takes the text between the first pair of quotes, e.g. "\"C:\\a b\\s.exe\" -k"
 				// gives C:\a b\s.exe.
-				return wetPath.Split('"')[1];
+				return rawPath.Split('"')[1];
 			}
 			else {
 				// An unquoted path ends at ".exe", e.g. "C:\s\s.exe -k" gives C:\s\s.exe.
-				int args = wetPath.IndexOf(".exe ", StringComparison.OrdinalIgnoreCase);
-				return args > -1 ? wetPath.Substring(0, args + 4) : wetPath;
+				int args = rawPath.IndexOf(".exe ", StringComparison.OrdinalIgnoreCase);
+				return args > -1 ? rawPath.Substring(0, args + 4) : rawPath;
 			}
 		}
 

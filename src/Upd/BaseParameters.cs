@@ -292,9 +292,9 @@ namespace Upd
         {
             StringReader strCfgReader = new StringReader(strCfg);
 
-            XmlSerializer planSerializer = new XmlSerializer(typeof(configuration));
+            XmlSerializer serializer = new XmlSerializer(typeof(configuration));
 
-            return planSerializer.Deserialize(strCfgReader) as configuration;
+            return serializer.Deserialize(strCfgReader) as configuration;
         }
 
         [XmlIgnore]
@@ -692,10 +692,10 @@ namespace Upd
             App = app;
             // Win32_Service PathName may be quoted and carry arguments. NormalizePath keeps only
             // the quoted executable path.
-            string srv = NormalizePath(wmi["PathName"].ToString());
+            string pathname = NormalizePath(wmi["PathName"].ToString());
 
-            PhisPath = Path.GetDirectoryName(srv);
-            dllPath = Path.GetFullPath(srv);
+            PhisPath = Path.GetDirectoryName(pathname);
+            dllPath = Path.GetFullPath(pathname);
             PhisPathReal = Utils.RealFolder(PhisPath, srvName);
             Type = app.name;
             UrlUpd = app.urlupd;
@@ -820,15 +820,15 @@ namespace Upd
         /// Example: "\"C:\\Svc\\a.exe\" -x" gives "C:\\Svc\\a.exe". An unquoted path ends at ".exe",
         /// so "C:\\Svc\\a.exe -x" gives the same.
         /// </summary>
-        private static string NormalizePath(string wetPath)
+        private static string NormalizePath(string rawPath)
         {
-            if (wetPath.IndexOf('"') > -1)
+            if (rawPath.IndexOf('"') > -1)
             {
-                return wetPath.Split('"')[1];
+                return rawPath.Split('"')[1];
             }
 
-            int args = wetPath.IndexOf(".exe ", StringComparison.OrdinalIgnoreCase);
-            return args > -1 ? wetPath.Substring(0, args + 4) : wetPath;
+            int args = rawPath.IndexOf(".exe ", StringComparison.OrdinalIgnoreCase);
+            return args > -1 ? rawPath.Substring(0, args + 4) : rawPath;
         }
 
         private string GetAppVersion()
@@ -885,11 +885,11 @@ namespace Upd
                     wmi.InvokeMethod("StopService", null);
                 }
 
-                string srv = NormalizePath(wmi["PathName"].ToString());
+                string pathname = NormalizePath(wmi["PathName"].ToString());
 
-                Utils.RemoteExec("\"" + srv + "\" -u", srvName);
+                Utils.RemoteExec("\"" + pathname + "\" -u", srvName);
 
-                System.Management.ManagementObject wmiProc = GetWMIProc(Path.GetFileName(srv), srvName);
+                System.Management.ManagementObject wmiProc = GetWMIProc(Path.GetFileName(pathname), srvName);
 
                 if (wmiProc != null && wmiProc["ProcessId"].ToString() == processId)
                 {
@@ -898,7 +898,7 @@ namespace Upd
 
                 if (removeFolder)
                 {
-                    Directory.Delete(Utils.RealFolder(Path.GetDirectoryName(srv), srvName), true);
+                    Directory.Delete(Utils.RealFolder(Path.GetDirectoryName(pathname), srvName), true);
                 }
             }
         }
